@@ -232,10 +232,10 @@ public class NewBrivavikHtmlHeader : PSCmdlet
   {
     protected override void Validate(object arguments, EngineIntrinsics engineIntrinsics)
     {
-      // The folder checked is everything before the last backslash, so "c:\reports\daily.css"
-      // requires "c:\reports" to exist. The file itself does not have to exist, because it is
-      // written later.
-      if(Directory.Exists(arguments.ToString().Substring(0,arguments.ToString().LastIndexOf('\\'))) == false)
+      // The folder checked is everything before the last directory separator of the platform, so
+      // "c:\reports\daily.css" requires "c:\reports" to exist (and "/tmp/site/site.css" requires
+      // "/tmp/site"). The file itself does not have to exist, because it is written later.
+      if(Directory.Exists(arguments.ToString().Substring(0,arguments.ToString().LastIndexOf(Path.DirectorySeparatorChar))) == false)
       {
         throw new ArgumentException(arguments.ToString());
       }

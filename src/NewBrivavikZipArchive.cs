@@ -80,7 +80,9 @@ namespace JalsaVia
                 WriteDebug     ( "Get The Item"                  );
                 FileInfo objItem = null;
 
-                objItem = new FileInfo( arrPath[ intCounter ] );
+                // A trailing separator of the platform is dropped, so a folder given as /tmp/data/ is
+                // zipped to /tmp/data.zip beside it.
+                objItem = new FileInfo( System.IO.Path.TrimEndingDirectorySeparator( arrPath[ intCounter ] ) );
 
                 WriteDebug     ( "Verify The Path Existence"       );
                 // && binds tighter than ||, so a directory passes here even though FileInfo.Exists
@@ -189,7 +191,7 @@ namespace JalsaVia
                     WriteVerbose       ( "Copy The Item Into The New Empty .ZIP file" );
                     // The entry name is only the last path segment, so the single file lands at
                     // the archive root without its folder path.
-                    objZip.CreateEntryFromFile( objItem.FullName.Trim( '\\' ), objItem.FullName.Trim( '\\' ).Split( '\\' ).Last() );
+                    objZip.CreateEntryFromFile( objItem.FullName.Trim( '\\' ), objItem.FullName.Trim( '\\' ).Split( System.IO.Path.DirectorySeparatorChar ).Last() );
 
                     WriteVerbose       ( "Close The .ZIP file" );
                     objZip.Dispose();

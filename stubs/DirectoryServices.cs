@@ -17,6 +17,7 @@ namespace System.DirectoryServices
     public class DirectoryEntry
     {
         private string strPath;
+        private string[] arrParts;
         private PropertyCollection objProperties;
 
         public DirectoryEntry ( string path )
@@ -31,7 +32,7 @@ namespace System.DirectoryServices
             {
                 if ( objProperties == null )
                 {
-                    objProperties = new PropertyCollection( Bind() );
+                    objProperties = new PropertyCollection( Bind( ReadDirectory() ) );
                 }
                 return objProperties;
             }
@@ -40,13 +41,13 @@ namespace System.DirectoryServices
         // "LDAP://" or "GC://", with "server/" when the path names one
         internal string Prefix
         {
-            get { return SplitPath()[ 0 ]; }
+            get { return ( arrParts ??= SplitPath() )[ 0 ]; }
         }
 
         // The DN the path names; empty for the whole directory of "GC://server"
         internal string Dn
         {
-            get { return SplitPath()[ 1 ]; }
+            get { return ( arrParts ??= SplitPath() )[ 1 ]; }
         }
 
         private string[] SplitPath()
@@ -64,9 +65,8 @@ namespace System.DirectoryServices
         }
 
         // The attributes of the entry the path names, after checking its server and DN
-        internal Dictionary<string, List<string>> Bind()
+        internal Dictionary<string, List<string>> Bind( List<Dictionary<string, List<string>>> lstEntries )
         {
-            List<Dictionary<string, List<string>>> lstEntries = ReadDirectory();
             Dictionary<string, List<string>> objRootDsE = lstEntries.First( objEntry => objEntry[ "distinguishedName" ][ 0 ].Length == 0 );
             string strServer = Prefix.Substring( Prefix.IndexOf( "://" ) + 3 ).TrimEnd( '/' );
             if ( strServer.Length != 0 && ( objRootDsE.ContainsKey( "dnsHostName" ) == false || string.Equals( strServer, objRootDsE[ "dnsHostName" ][ 0 ], StringComparison.OrdinalIgnoreCase ) == false ) )
@@ -200,10 +200,11 @@ namespace System.DirectoryServices
             {
                 throw new ArgumentException( "The " + strText + " search filter is invalid." );
             }
-            objSearchRoot.Bind();
+            List<Dictionary<string, List<string>>> lstEntries = DirectoryEntry.ReadDirectory();
+            objSearchRoot.Bind( lstEntries );
             string strBase = objSearchRoot.Dn;
             var lstResults = new List<SearchResult>();
-            foreach ( Dictionary<string, List<string>> objEntry in DirectoryEntry.ReadDirectory() )
+            foreach ( Dictionary<string, List<string>> objEntry in lstEntries )
             {
                 string strDn = objEntry[ "distinguishedName" ][ 0 ];
                 bool bolInSubtree = strBase.Length == 0 || string.Equals( strDn, strBase, StringComparison.OrdinalIgnoreCase ) || strDn.EndsWith( "," + strBase, StringComparison.OrdinalIgnoreCase );
@@ -356,7 +357,7 @@ namespace System.DirectoryServices.ActiveDirectory
     {
         public static Domain GetCurrentDomain()
         {
-            new DirectoryEntry( "LDAP://RootDSE" ).Bind();
+            new DirectoryEntry( "LDAP://RootDSE" ).Bind( DirectoryEntry.ReadDirectory() );
             return new Domain();
         }
 

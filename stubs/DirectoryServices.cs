@@ -50,6 +50,7 @@ namespace System.DirectoryServices
             get { return ( arrParts ??= SplitPath() )[ 1 ]; }
         }
 
+        // The prefix, the DN and the server name ("" when the path names none)
         private string[] SplitPath()
         {
             var objMatch = Regex.Match( strPath, "^(LDAP|GC)://(?:([^/]*)/)?(.*)$" );
@@ -59,16 +60,16 @@ namespace System.DirectoryServices
             }
             if ( objMatch.Groups[ 1 ].Value == "GC" && objMatch.Groups[ 2 ].Success == false )
             {
-                return new[] { "GC://" + objMatch.Groups[ 3 ].Value + "/", "" };
+                return new[] { "GC://" + objMatch.Groups[ 3 ].Value + "/", "", objMatch.Groups[ 3 ].Value };
             }
-            return new[] { objMatch.Groups[ 1 ].Value + "://" + ( objMatch.Groups[ 2 ].Success ? objMatch.Groups[ 2 ].Value + "/" : "" ), objMatch.Groups[ 3 ].Value };
+            return new[] { objMatch.Groups[ 1 ].Value + "://" + ( objMatch.Groups[ 2 ].Success ? objMatch.Groups[ 2 ].Value + "/" : "" ), objMatch.Groups[ 3 ].Value, objMatch.Groups[ 2 ].Value };
         }
 
         // The attributes of the entry the path names, after checking its server and DN
         internal Dictionary<string, List<string>> Bind( List<Dictionary<string, List<string>>> lstEntries )
         {
             Dictionary<string, List<string>> objRootDsE = lstEntries.First( objEntry => objEntry[ "distinguishedName" ][ 0 ].Length == 0 );
-            string strServer = Prefix.Substring( Prefix.IndexOf( "://" ) + 3 ).TrimEnd( '/' );
+            string strServer = ( arrParts ??= SplitPath() )[ 2 ];
             if ( strServer.Length != 0 && ( objRootDsE.ContainsKey( "dnsHostName" ) == false || string.Equals( strServer, objRootDsE[ "dnsHostName" ][ 0 ], StringComparison.OrdinalIgnoreCase ) == false ) )
             {
                 throw new COMException( "The server is not operational: " + strServer );

@@ -372,13 +372,13 @@ public class NewBrivavikHtmlHeader : PSCmdlet
     }
 
     WriteVerbose("Add The HTML And HTML Language Tag");
-    // The html element carries the en-US language and the XHTML namespace.
+    // The html element carries the en-US language; the XHTML doctypes add xml:lang and the XHTML
+    // namespace.
     if(strDoctype == "HTML4.01Strict")
     {
       strHtmlPage = strHtmlPage +
         String.Concat(Enumerable.Repeat("\t",0)) +
-        "<html lang=\"en-US\" xml:lang=\"en-US\" " +
-        "xmlns=\"http://www.w3.org/1999/xhtml\">" +
+        "<html lang=\"en-US\">" +
         String.Concat(Enumerable.Repeat("\r\n",2));
     }
     else

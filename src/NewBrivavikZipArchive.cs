@@ -109,7 +109,7 @@ namespace JalsaVia
                 string strZipFilePath = null;
                 // Trimming the trailing backslash keeps a folder path such as C:\Data\ from
                 // becoming C:\Data\.zip; it yields C:\Data.zip, a sibling of the source.
-                strZipFilePath = objItem.FullName.Trim( '\\' ) + ".zip";
+                strZipFilePath = objItem.FullName.TrimEnd( '\\' ) + ".zip";
                 WriteVerbose       ( "Output File: \"" + strZipFilePath + "\"" );
                 WriteDebug         ( "Store On A Temporary Variable The File Properties" );
                 // The timestamps are read before anything is zipped or deleted, because the source
@@ -155,10 +155,10 @@ namespace JalsaVia
 
                 if ( objItem.Attributes.ToString().ToLower().Contains( "directory" ) == true )
                 {
-                    WriteVerbose       ( DateTime.Now.ToString("HH:mm:ss") + " - ZIP'ing Folder: \"" + objItem.FullName.Trim( '\\' ) + "\"" );
+                    WriteVerbose       ( DateTime.Now.ToString("HH:mm:ss") + " - ZIP'ing Folder: \"" + objItem.FullName.TrimEnd( '\\' ) + "\"" );
                     // includeBaseDirectory is true, so entries sit under the folder's own name
                     // inside the archive instead of at its root.
-                    System.IO.Compression.ZipFile.CreateFromDirectory( objItem.FullName.Trim( '\\' ), strZipFilePath, CompressionLevel.Optimal, true );
+                    System.IO.Compression.ZipFile.CreateFromDirectory( objItem.FullName.TrimEnd( '\\' ), strZipFilePath, CompressionLevel.Optimal, true );
                     // The archive must exist after a one-second pause before the source is
                     // deleted; if it is missing, the source stays and the item is reported.
                     Thread.Sleep( 1 * 1000 );
@@ -167,15 +167,15 @@ namespace JalsaVia
                         WriteVerbose       ( DateTime.Now.ToString( "HH:mm:ss" ) + " - Created: \"" + strZipFilePath + "\"" );
                         if( bolKeep == false) // User request not to keep the source file
                         { 
-                            WriteVerbose   ( "Delete: \"" + objItem.FullName.Trim( '\\' ) + "\""       );
-                            var objSourceDir = new System.IO.DirectoryInfo ( objItem.FullName.Trim( '\\' ) );
+                            WriteVerbose   ( "Delete: \"" + objItem.FullName.TrimEnd( '\\' ) + "\""       );
+                            var objSourceDir = new System.IO.DirectoryInfo ( objItem.FullName.TrimEnd( '\\' ) );
                             // Deletes recursively: every file and subfolder of the source goes.
                             objSourceDir.Delete( true );
                         }
                     }
                     else
                     {
-                        WriteError     ( new ErrorRecord( new System.Exception ( "Failed To Archive Folder." ) , "Failed To Archive Folder." , ErrorCategory.NotSpecified , objItem.FullName.Trim( '\\' ) )   );
+                        WriteError     ( new ErrorRecord( new System.Exception ( "Failed To Archive Folder." ) , "Failed To Archive Folder." , ErrorCategory.NotSpecified , objItem.FullName.TrimEnd( '\\' ) )   );
                         WriteVerbose   ( "Skip Folder: \"" + arrPath[ intCounter ] + "\""       );
                         continue;
                     }
@@ -183,7 +183,7 @@ namespace JalsaVia
                 
                 if ( objItem.Attributes.ToString().ToLower().Contains( "directory" ) == false )
                 {
-                    WriteVerbose       ( DateTime.Now.ToString("HH:mm:ss") + " - ZIP'ing File: \"" + objItem.FullName.Trim( '\\' ) + "\"" );
+                    WriteVerbose       ( DateTime.Now.ToString("HH:mm:ss") + " - ZIP'ing File: \"" + objItem.FullName.TrimEnd( '\\' ) + "\"" );
                     WriteVerbose       ( "Create Empty .ZIP File" );
                     ZipArchive objZip = null;
                     objZip = System.IO.Compression.ZipFile.Open( strZipFilePath, ZipArchiveMode.Create );
@@ -191,7 +191,18 @@ namespace JalsaVia
                     WriteVerbose       ( "Copy The Item Into The New Empty .ZIP file" );
                     // The entry name is only the last path segment, so the single file lands at
                     // the archive root without its folder path.
-                    objZip.CreateEntryFromFile( objItem.FullName.Trim( '\\' ), objItem.FullName.Trim( '\\' ).Split( System.IO.Path.DirectorySeparatorChar ).Last() );
+                    try
+                    {
+                        objZip.CreateEntryFromFile( objItem.FullName.TrimEnd( '\\' ), objItem.FullName.TrimEnd( '\\' ).Split( System.IO.Path.DirectorySeparatorChar ).Last() );
+                    }
+                    catch
+                    {
+                        // A source that cannot be read leaves no archive behind: it is closed and
+                        // deleted before the error goes on.
+                        objZip.Dispose();
+                        File.Delete( strZipFilePath );
+                        throw;
+                    }
 
                     WriteVerbose       ( "Close The .ZIP file" );
                     objZip.Dispose();
@@ -201,16 +212,16 @@ namespace JalsaVia
                         WriteVerbose       ( DateTime.Now.ToString( "HH:mm:ss" ) + " - Created: \"" + strZipFilePath + "\"" );
                         if( bolKeep == false) // User request not to keep the source file
                         { 
-                            WriteVerbose       ( "Delete: \"" + objItem.FullName.Trim( '\\' ) + "\""  );
+                            WriteVerbose       ( "Delete: \"" + objItem.FullName.TrimEnd( '\\' ) + "\""  );
                             // Read-only is cleared so that File.Delete does not throw on a
                             // protected source.
-                            File.SetAttributes ( objItem.FullName.Trim( '\\' ), FileAttributes.Normal );
-                            File.Delete        ( objItem.FullName.Trim( '\\' ) );
+                            File.SetAttributes ( objItem.FullName.TrimEnd( '\\' ), FileAttributes.Normal );
+                            File.Delete        ( objItem.FullName.TrimEnd( '\\' ) );
                         }
                     }
                     else
                     {
-                        WriteError         ( new ErrorRecord( new System.Exception ( "Failed To Archive File." ) , "Failed To Archive File." , ErrorCategory.NotSpecified , objItem.FullName.Trim( '\\' ) )   );
+                        WriteError         ( new ErrorRecord( new System.Exception ( "Failed To Archive File." ) , "Failed To Archive File." , ErrorCategory.NotSpecified , objItem.FullName.TrimEnd( '\\' ) )   );
                         WriteVerbose       ( "Skip File: \"" + arrPath[ intCounter ] + "\""     );
                         continue;
                     }

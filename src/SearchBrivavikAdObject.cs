@@ -182,10 +182,10 @@ namespace JalsaVia
                     objCmdStopWatch.Start();
                     WriteVerbose   ( "AD ConnectionString: " + objConnectionString[ intConnectionStringCounter ]  );
 
-                    if ( arrReturnProperties.Length != 0 )
+                    if ( arrReturnProperties != null && arrReturnProperties.Length != 0 )
                     { 
                         WriteDebug     ( "Initialize A Search Object With Specified Return Properties" );
-                        // An empty ReturnProperties array falls through to the default attribute
+                        // A null or empty ReturnProperties array falls through to the default attribute
                         // set rather than asking for no attributes.
                         objSearch = new DirectorySearcher( new DirectoryEntry( objConnectionString[ intConnectionStringCounter ] ), arrLdapQuery[ intCounter ], arrReturnProperties );
                     }
@@ -213,6 +213,8 @@ namespace JalsaVia
                     // The whole SearchResultCollection goes down the pipeline as one object, since
                     // WriteObject is called without enumeration.
                     WriteObject( objSearch.FindAll() );
+                    objSearch.SearchRoot.Dispose();
+                    objSearch.Dispose();
                     objCmdStopWatch.Stop();
                     WriteVerbose   ( "Elapsed: \"" + objCmdStopWatch.ElapsedMilliseconds.ToString() + "\" Milliseconds." );
                 }
@@ -223,6 +225,7 @@ namespace JalsaVia
                 objProgressBar.PercentComplete   = 100;
                 WriteProgress( objProgressBar );
             }
+            objRootDsE.Dispose();
         }
 
         protected override void EndProcessing()

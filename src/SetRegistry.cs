@@ -103,7 +103,7 @@ namespace JalsaVia
                         // A missing value makes GetValue return null, and ToString then throws;
                         // the catch turns that into an empty current value and, unless -Force is
                         // given, stops with an error.
-                        strCurrentRegistryValue = objRegistry.GetValue( strRegistryName, null ).ToString();
+                        strCurrentRegistryValue = ConvertToRegistryText( objRegistry.GetValue( strRegistryName, null, RegistryValueOptions.DoNotExpandEnvironmentNames ) );
                     }
                     catch ( System.Exception objException )
                     {
@@ -133,8 +133,8 @@ namespace JalsaVia
                     }
                 
                     WriteDebug         ( "Compare The Current And The Requested Registry Values" );
-                    // The match is by text: the stored value's ToString is compared with the
-                    // requested string, and the kind's name with the requested RegistryValueKind
+                    // The match is by text: the stored value's text, unexpanded, is compared with
+                    // the requested string, and the kind's name with the requested RegistryValueKind
                     // name; both must agree.
                     bolValueCorrect = strCurrentRegistryValue == strRegistryValue;
                     if ( strCurrentRegistryType != this.objRegistryType.ToString() ) 
@@ -156,7 +156,7 @@ namespace JalsaVia
                             while ( bolValueCorrect == false && intAttempt < this.intAttemptsToMake )
                             { 
                                 WriteVerbose       ( "Setting The Registry" );
-                                objRegistry.SetValue( strRegistryName, strRegistryValue, objRegistryType );
+                                objRegistry.SetValue( strRegistryName, ConvertToRegistryData( strRegistryValue, objRegistryType ), objRegistryType );
                                 intAttempt ++;
                                 bolValueModified = true;
                         
@@ -168,7 +168,7 @@ namespace JalsaVia
                                 strCurrentRegistryType = "";
                                 try
                                 {
-                                    strCurrentRegistryValue = objRegistry.GetValue( strRegistryName, null ).ToString();
+                                    strCurrentRegistryValue = ConvertToRegistryText( objRegistry.GetValue( strRegistryName, null, RegistryValueOptions.DoNotExpandEnvironmentNames ) );
                                 }
                                 catch { }
                                 
@@ -267,6 +267,40 @@ namespace JalsaVia
             return objRegistry;
         }
 
+        /// <summary>
+        /// The data that SetValue takes for the requested text: one string per line for
+        /// MultiString, the bytes of its hex digits for Binary, the text itself for the other kinds.
+        /// </summary>
+        internal static object ConvertToRegistryData ( string strValue, RegistryValueKind objKind )
+        {
+            if ( objKind == RegistryValueKind.MultiString )
+            {
+                return strValue.Split( '\n' );
+            }
+            if ( objKind == RegistryValueKind.Binary )
+            {
+                return Convert.FromHexString( strValue );
+            }
+            return strValue;
+        }
+
+        /// <summary>
+        /// The text of a value read back, in the form that ConvertToRegistryData takes; hex digits
+        /// come back in upper case. A missing value (null) throws, as ToString does.
+        /// </summary>
+        internal static string ConvertToRegistryText ( object objValue )
+        {
+            if ( objValue is string[] arrLines )
+            {
+                return String.Join( "\n", arrLines );
+            }
+            if ( objValue is byte[] arrBytes )
+            {
+                return Convert.ToHexString( arrBytes );
+            }
+            return objValue.ToString();
+        }
+
        /// <summary>
        /// Opens the key once at binding time so that a missing key or an unknown prefix fails
        /// before any processing starts.
@@ -275,10 +309,12 @@ namespace JalsaVia
         {
             protected override void Validate ( Object arguments, EngineIntrinsics engineIntrinsics )
             {
-                if ( SetRegistry.CreateRegistryKeyObject( arguments.ToString() ) == null )
+                RegistryKey objRegistry = SetRegistry.CreateRegistryKeyObject( arguments.ToString() );
+                if ( objRegistry == null )
                 { 
                     throw new ArgumentException( arguments.ToString() );
                 }
+                objRegistry.Dispose();
             }
         }
     }

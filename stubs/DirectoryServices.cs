@@ -14,7 +14,8 @@ using System.Text.RegularExpressions;
 
 namespace System.DirectoryServices
 {
-    public class DirectoryEntry
+    // Holds no connection here, so Dispose releases nothing
+    public class DirectoryEntry : IDisposable
     {
         private string strPath;
         private string[] arrParts;
@@ -23,6 +24,10 @@ namespace System.DirectoryServices
         public DirectoryEntry ( string path )
         {
             strPath = path;
+        }
+
+        public void Dispose()
+        {
         }
 
         // Binds on first use, as ADSI does
@@ -169,7 +174,7 @@ namespace System.DirectoryServices
         }
     }
 
-    public class DirectorySearcher
+    public class DirectorySearcher : IDisposable
     {
         private DirectoryEntry objSearchRoot;
         private string strFilter;
@@ -184,6 +189,15 @@ namespace System.DirectoryServices
             objSearchRoot = searchRoot;
             strFilter = filter;
             arrPropertiesToLoad = propertiesToLoad;
+        }
+
+        public DirectoryEntry SearchRoot
+        {
+            get { return objSearchRoot; }
+        }
+
+        public void Dispose()
+        {
         }
 
         // Kept for the caller; the whole result comes back in one page here

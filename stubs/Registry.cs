@@ -2,7 +2,8 @@
 // module on non-Windows builds only. Keys are kept as folders under the folder that the environment
 // variable JALSAVIA_REGISTRY names: one folder per hive (HKEY_CURRENT_USER, ...), one folder level per
 // backslash of a subkey path. The values of a key are the lines of the plain text file values.txt in
-// its folder, one line per value: name, kind and data, separated by tabs.
+// its folder, one line per value: name, kind and data, separated by tabs; the strings of a MultiString
+// value are separated by tabs too, and Binary data is written as hex digits.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -67,6 +68,13 @@ namespace Microsoft.Win32
 
         public object GetValue( string name, object defaultValue )
         {
+            return GetValue( name, defaultValue, RegistryValueOptions.None );
+        }
+
+        // As on Windows, ExpandString data comes back with its %NAME% references expanded unless
+        // DoNotExpandEnvironmentNames is given
+        public object GetValue( string name, object defaultValue, RegistryValueOptions options )
+        {
             string[] arrValue = FindValue( name );
             if ( arrValue == null )
             {
@@ -76,6 +84,9 @@ namespace Microsoft.Win32
             {
                 case RegistryValueKind.DWord: return int.Parse( arrValue[ 2 ] );
                 case RegistryValueKind.QWord: return long.Parse( arrValue[ 2 ] );
+                case RegistryValueKind.MultiString: return arrValue[ 2 ].Split( '\t' );
+                case RegistryValueKind.Binary: return Convert.FromHexString( arrValue[ 2 ] );
+                case RegistryValueKind.ExpandString when options != RegistryValueOptions.DoNotExpandEnvironmentNames: return Environment.ExpandEnvironmentVariables( arrValue[ 2 ] );
                 default: return arrValue[ 2 ];
             }
         }
@@ -101,6 +112,8 @@ namespace Microsoft.Win32
                     case RegistryValueKind.ExpandString: strData = value.ToString(); break;
                     case RegistryValueKind.DWord: strData = Convert.ToInt32( value ).ToString(); break;
                     case RegistryValueKind.QWord: strData = Convert.ToInt64( value ).ToString(); break;
+                    case RegistryValueKind.MultiString when value is string[] arrStrings: strData = string.Join( "\t", arrStrings ); break;
+                    case RegistryValueKind.Binary when value is byte[] arrBytes: strData = Convert.ToHexString( arrBytes ); break;
                     default: throw new ArgumentException( "A " + valueKind + " value cannot be written from " + value.GetType().Name );
                 }
             }

@@ -69,6 +69,7 @@ namespace JalsaVia.Tests
         {
             Assert.Equal( new[] { "1" }, ModuleShell.Strings( "Search-BrivavikAdObject -LdapQuery '(objectClass=user)' -ResultSize 1 | ForEach-Object Count" ) );
             Assert.Equal( new[] { "cn", "mail" }, ModuleShell.Strings( "Search-BrivavikAdObject -LdapQuery '(cn=Alice*)' -ReturnProperties CN,Mail | ForEach-Object { $_ } | ForEach-Object { $_.Properties.Keys }" ) );
+            Assert.Equal( new[] { "1" }, ModuleShell.Strings( "Search-BrivavikAdObject -LdapQuery '(cn=Alice*)' -ReturnProperties $null | ForEach-Object Count" ) );
         }
 
         [Fact]

@@ -40,6 +40,13 @@ namespace JalsaVia.Tests
             PSObject objSize = Set( "-RegistryName Size -RegistryType DWord -RegistryValue 42" );
             Assert.Equal( "42", Property( objSize, "RegistryValue" ) );
             Assert.Equal( "DWord", Property( objSize, "RegistryType" ) );
+
+            Set( "-RegistryName Path -RegistryType ExpandString -RegistryValue '%HOME%/bin'" );
+            PSObject objPath = Set( "-RegistryName Path -RegistryType ExpandString -RegistryValue '%HOME%/bin'" );
+            Assert.Equal( new[] { "True", "False", "%HOME%/bin" }, new[] { "ValueCorrect", "ValueModified", "RegistryValue" }.Select( strName => Property( objPath, strName ) ) );
+
+            Assert.Equal( "0A0B", Property( Set( "-RegistryName Data -RegistryType Binary -RegistryValue 0A0B" ), "RegistryValue" ) );
+            Assert.Equal( "one\ntwo", Property( Set( "-RegistryName Names -RegistryType MultiString -RegistryValue \"one`ntwo\"" ), "RegistryValue" ) );
         }
 
         [Fact]

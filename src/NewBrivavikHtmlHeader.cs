@@ -282,22 +282,22 @@ public class NewBrivavikHtmlHeader : PSCmdlet
       // The keyword is "SCR" followed by the 64 uppercase hex characters of the script file's
       // SHA256. It changes whenever the calling script's bytes change, so a report can be matched
       // to the script that produced it.
-      lstKeyWords.Add("SCR"+GetSHA256(MyInvocation.ScriptName).ToString());
+      lstKeyWords.Add("SCR"+GetSHA256(MyInvocation.ScriptName));
     }
     // Location is empty for an assembly loaded from a byte array. In that case the module hash is
     // skipped instead of opening an empty path.
-    if(string.IsNullOrEmpty(Assembly.GetExecutingAssembly().Location.ToString()) == false)
+    if(string.IsNullOrEmpty(Assembly.GetExecutingAssembly().Location) == false)
     {
       WriteVerbose("Insert The Module SHA256 Hash");
       // This works the same as the script hash but uses the "MDL" prefix. It identifies the exact
       // module binary that built the page.
-      lstKeyWords.Add("MDL"+GetSHA256(Assembly.GetExecutingAssembly().Location.ToString()).ToString());
+      lstKeyWords.Add("MDL"+GetSHA256(Assembly.GetExecutingAssembly().Location));
     }
     if(lstKeyWords.Count > 0)
     {
       // The keywords are joined with commas and no spaces. If nothing qualified, strKeyWords stays
       // "" and the keywords meta tag is written with empty content.
-      strKeyWords = String.Join(",",lstKeyWords.ToArray());
+      strKeyWords = String.Join(",",lstKeyWords);
     }
 
     // The ASP.NET page directive is placed first, ahead of the DOCTYPE, so it stays the first

@@ -94,7 +94,7 @@ namespace JalsaVia
                 }
                 else if ( objItem.Exists == true && objItem.Extension.ToLower() == ".zip" )
                 {
-                    WriteWarning   ( "The Item \"" + objItem.Name.ToString() + "\" Is Already A ZIP Archive" );
+                    WriteWarning   ( "The Item \"" + objItem.Name + "\" Is Already A ZIP Archive" );
                     WriteVerbose   ( "Skip File: \"" + arrPath[ intCounter ] + "\""     );
                     continue;
                 }

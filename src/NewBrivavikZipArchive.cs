@@ -78,11 +78,10 @@ namespace JalsaVia
                 objCompStopWatch.Start();
                 WriteVerbose   ( ""                              );
                 WriteDebug     ( "Get The Item"                  );
-                FileInfo objItem = null;
 
                 // A trailing separator of the platform is dropped, so a folder given as /tmp/data/ is
                 // zipped to /tmp/data.zip beside it.
-                objItem = new FileInfo( System.IO.Path.TrimEndingDirectorySeparator( arrPath[ intCounter ] ) );
+                FileInfo objItem = new FileInfo( System.IO.Path.TrimEndingDirectorySeparator( arrPath[ intCounter ] ) );
 
                 WriteDebug     ( "Verify The Path Existence"       );
                 // && binds tighter than ||, so a directory passes here even though FileInfo.Exists
@@ -106,21 +105,17 @@ namespace JalsaVia
                 }
 
                 WriteDebug         ( "Generate The Output File Name" ); 
-                string strZipFilePath = null;
                 // Trimming the trailing backslash keeps a folder path such as C:\Data\ from
                 // becoming C:\Data\.zip; it yields C:\Data.zip, a sibling of the source.
-                strZipFilePath = objItem.FullName.TrimEnd( '\\' ) + ".zip";
+                string strZipFilePath = objItem.FullName.TrimEnd( '\\' ) + ".zip";
                 WriteVerbose       ( "Output File: \"" + strZipFilePath + "\"" );
                 WriteDebug         ( "Store On A Temporary Variable The File Properties" );
                 // The timestamps are read before anything is zipped or deleted, because the source
                 // may be removed further down and the archive then takes its times from these
                 // copies.
-                DateTime objCreationTime = new DateTime();
-                objCreationTime = objItem.CreationTimeUtc;
-                DateTime objLastAccessTime = new DateTime();
-                objLastAccessTime = objItem.LastAccessTimeUtc;
-                DateTime objLastWriteTime = new DateTime();
-                objLastWriteTime = objItem.LastWriteTimeUtc;
+                DateTime objCreationTime = objItem.CreationTimeUtc;
+                DateTime objLastAccessTime = objItem.LastAccessTimeUtc;
+                DateTime objLastWriteTime = objItem.LastWriteTimeUtc;
 
                 WriteDebug         ( "Verify Whether The ZIP File Already Exists" );
                 if ( System.IO.File.Exists( strZipFilePath ) == true && bolForce == true )
@@ -185,8 +180,7 @@ namespace JalsaVia
                 {
                     WriteVerbose       ( DateTime.Now.ToString("HH:mm:ss") + " - ZIP'ing File: \"" + objItem.FullName.TrimEnd( '\\' ) + "\"" );
                     WriteVerbose       ( "Create Empty .ZIP File" );
-                    ZipArchive objZip = null;
-                    objZip = System.IO.Compression.ZipFile.Open( strZipFilePath, ZipArchiveMode.Create );
+                    ZipArchive objZip = System.IO.Compression.ZipFile.Open( strZipFilePath, ZipArchiveMode.Create );
 
                     WriteVerbose       ( "Copy The Item Into The New Empty .ZIP file" );
                     // The entry name is only the last path segment, so the single file lands at

@@ -90,9 +90,9 @@ namespace JalsaVia
         {
             WriteDebug       ( "Override ProcessRecord Method" );
             var objProgressBar = new ProgressRecord( 1, "Search-BrivavikAdObject", "LDAP Query:" );
-            // This local stopwatch hides the field, so the field keeps timing the whole command
-            // for EndProcessing while this one times each search.
-            Stopwatch objCmdStopWatch = new Stopwatch();
+            // The field keeps timing the whole command for EndProcessing while this one times each
+            // search.
+            Stopwatch objSearchStopWatch = new Stopwatch();
             List<String> objConnectionString = new List<String>();
             // RootDSE is bound through the default server; its defaultNamingContext supplies the
             // current domain's root whenever no SearchRoot is given.
@@ -178,8 +178,8 @@ namespace JalsaVia
                 WriteDebug     ( "Process Each Connection String" );
                 for( int intConnectionStringCounter = 0;  intConnectionStringCounter < objConnectionString.Count;  intConnectionStringCounter++)
                 { 
-                    objCmdStopWatch = new Stopwatch();
-                    objCmdStopWatch.Start();
+                    objSearchStopWatch = new Stopwatch();
+                    objSearchStopWatch.Start();
                     WriteVerbose   ( "AD ConnectionString: " + objConnectionString[ intConnectionStringCounter ]  );
 
                     if ( arrReturnProperties != null && arrReturnProperties.Length != 0 )
@@ -215,8 +215,8 @@ namespace JalsaVia
                     WriteObject( objSearch.FindAll() );
                     objSearch.SearchRoot.Dispose();
                     objSearch.Dispose();
-                    objCmdStopWatch.Stop();
-                    WriteVerbose   ( "Elapsed: \"" + objCmdStopWatch.ElapsedMilliseconds.ToString() + "\" Milliseconds." );
+                    objSearchStopWatch.Stop();
+                    WriteVerbose   ( "Elapsed: \"" + objSearchStopWatch.ElapsedMilliseconds.ToString() + "\" Milliseconds." );
                 }
             }
             if( arrLdapQuery.Length > 5 )
@@ -241,8 +241,8 @@ namespace JalsaVia
             {
                 foreach ( String strDn in ( String[] )arguments )
                 {
-                    var objRootDsE = new DirectoryEntry( "LDAP://" + strDn );
-                    if ( objRootDsE.Properties["distinguishedName" ].ToString() == strDn )
+                    var objDirectoryEntry = new DirectoryEntry( "LDAP://" + strDn );
+                    if ( objDirectoryEntry.Properties["distinguishedName" ].ToString() == strDn )
                     { 
                         throw new ArgumentException( strDn );
                     }
@@ -279,8 +279,8 @@ namespace JalsaVia
             {
                 foreach ( String strConnectionString in ( String[] )arguments )
                 {
-                    var objRootDsE = new DirectoryEntry( strConnectionString );
-                    if ( String.IsNullOrEmpty( objRootDsE.Properties["distinguishedName" ].ToString() ) == true )
+                    var objDirectoryEntry = new DirectoryEntry( strConnectionString );
+                    if ( String.IsNullOrEmpty( objDirectoryEntry.Properties["distinguishedName" ].ToString() ) == true )
                     { 
                         throw new ArgumentException( strConnectionString );
                     }
